@@ -5,6 +5,7 @@ using GALREVAN.Framework.ApiUtils.Authentication;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Constants;
 using GALREVAN.Framework.Entities.Metadata;
+using GALREVAN.Framework.Entities.Metadata.Extensions;
 using GALREVAN.Identity.Common;
 using GALREVAN.OrderService.Business;
 using GALREVAN.OrderService.Business.Payment;
