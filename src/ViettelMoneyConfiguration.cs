@@ -15,7 +15,7 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
         public string Command { get; protected set; } = "PAYMENT";
         public string Locale { get; protected set; } = "Vi";
         public string Version { get; protected set; } = "2.0";
-        public string CallbackUrl { get; protected set; } = "https://dev-api.shop.example/order/v1/orders/by-user/{orderNumber}/process-callback/{paymentid}/{appid}";
+        public string CallbackUrl { get; protected set; } = "https://dev-api.shop.example/order/v1/orders/by-user/{ordernumber}/process-callback/{paymentid}/{appid}";
         public string GetTransactionUrl { get; protected set; } = "https://sandbox.viettel.vn/PaymentAPI/webresources/postData?";
         public string SuccessReturnUrl { get; protected set; }
         public string FailReturnUrl { get; protected set; }
