@@ -202,13 +202,20 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
             return await _paymentTransactionControlRepository.FindAsync(payment.ApplicationId, id);
         }
 
-        /// <summary>
-        /// This does not persist anything. It only returns a new, empty entity.
-        /// </summary>
         public virtual async Task<OrderFormPaymentTransactionControlEntity> SaveTransactionControl(IPayment payment)
         {
-            await Task.Delay(0);
-            return new OrderFormPaymentTransactionControlEntity();
+            var transactionControl = new OrderFormPaymentTransactionControlEntity
+            {
+                Id = payment.GetTransactionControlId(),
+                ApplicationId = payment.ApplicationId,
+                OrderFormId = payment.OrderFormId,
+                PaymentId = payment.PaymentId,
+                TransactionId = payment.TransactionId,
+                Amount = payment.Amount,
+                StatusEnumObj = payment.StatusEnumObj
+            };
+            await _paymentTransactionControlRepository.SaveAsync(transactionControl);
+            return transactionControl;
         }
 
         /// <summary>
