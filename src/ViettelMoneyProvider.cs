@@ -173,14 +173,15 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
                 payment.PaymentDescriptionStatus = Helpers.TransformViettelErrorCode(response.ErrorCode);
             }
 
-            // Success is decided by the return data. Payment and order status changes made by the
-            // status query are saved only on the failure path below.
-            if (response.Success)
+            // Success is decided by the return data, or by the status query when it has marked the
+            // payment paid. The order is saved on both paths below.
+            var isSuccessful = response.Success || payment.StatusEnumObj == PaymentStatusEnum.ProcessPaymentSuccess;
+            if (isSuccessful)
             {
                 payment.PaymentDescriptionStatus = "Thanh toán thành công";
             }
 
-            if (!response.Success)
+            if (!isSuccessful)
             {
                 // On failure the order is put back to InProgress and saved as the internal system
                 // user, and the caller is sent to the stored fail URL.
@@ -192,6 +193,8 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
                 return PaymentProcessingResult.CreateUnsuccessfulResult("TransactionFailed", failReturnUrl);
             }
 
+            var requestUserSuccess = RequestUserUtils.CreateRequestUser(orderGroup.ApplicationId, Constants.UserConstants.InternalSystemUserId);
+            await _orderService.SaveAsync(orderGroup.ApplicationId, orderGroup, true, requestUserSuccess);
             var successReturnUrl = payment.GetMetadataValue(SuccessReturnUrlKey);
             return PaymentProcessingResult.CreateSuccessfulResult("TransactionSuccess", successReturnUrl);
         }
