@@ -165,15 +165,8 @@ namespace GALREVAN.OrderService.Business
             var form = _orders[orderId].OrderForms.First(f => f.OrderFormId == orderFormId);
             foreach (var payment in payments)
             {
-                var index = form.Payments.ToList().FindIndex(p => p.PaymentId == payment.PaymentId);
-                if (index < 0)
-                {
-                    form.Payments.Add(payment);
-                }
-                else
-                {
-                    form.Payments[index] = payment;
-                }
+                form.Payments.Remove(form.Payments.FirstOrDefault(p => p.PaymentId == payment.PaymentId));
+                form.Payments.Add(payment);
             }
             return Task.CompletedTask;
         }
