@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Http;
+using GALREVAN.OrderService.Common;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
         private readonly SortedList<string, string> _requestData = new SortedList<string, string>(new VtComparor());
         private readonly SortedList<string, string> _responseData = new SortedList<string, string>(new VtComparor());
 
-        public PaymentResponseModel GetFullResponseData(IQueryCollection collection, string hashSecret)
+        public PaymentResponseModel GetFullResponseData(IQueryCollection collection, string accessCode, string hashSecret)
         {
             foreach (var (key, value) in collection.ToList())
             {
@@ -29,8 +30,11 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
             var payment_status = GetResponseData("payment_status");
             var secureHash = GetResponseData("check_sum");
             const string paymentMethod = "ViettelMoney";
+            // The return is signed like the checkout link: access code + the returned values in key order.
+            var checkSum = Helpers.HmacSha1(hashSecret, accessCode + billCode + cust_msisdn + error_code + GetResponseData("merchant_code")
+                + GetResponseData("order_id") + payment_status + GetResponseData("trans_amount") + vt_transaction_id);
 
-            if (error_code != "00" || payment_status != "1")
+            if (error_code != "00" || payment_status != "1" || secureHash != checkSum)
             {
                 return new PaymentResponseModel
                 {

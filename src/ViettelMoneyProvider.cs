@@ -131,9 +131,9 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
             var paymentProvider = await GetConfigurationFromPayment(payment);
             var configuration = ViettelMoneyConfiguration.CreateInstance(paymentProvider);
             var viettelMoneyLibrary = new ViettelMoneyLibrary();
-            // The return data comes from the query string of the current request, read using the
-            // configured access code.
-            var response = viettelMoneyLibrary.GetFullResponseData(httpContext.Request.Query, configuration.ACCESS_CODE);
+            // The return data comes from the query string of the current request. It counts as
+            // successful only when its check_sum matches the configured access code and hash key.
+            var response = viettelMoneyLibrary.GetFullResponseData(httpContext.Request.Query, configuration.ACCESS_CODE, configuration.HASH_KEY);
             // Each field is copied only when it is non-blank, so an empty return value never
             // clears data that was stored at checkout.
             if (!string.IsNullOrWhiteSpace(response.Billcode))

@@ -147,8 +147,14 @@ namespace ViettelMoney.Tests
         [Fact]
         public async Task PaymentCallback_AppliesTheReturnData()
         {
+            // A success return without a matching check_sum is refused.
             var (order, payment) = await CheckoutOrder("DH2001");
-            SetQuery("?billcode=DH2001&error_code=00&payment_status=1&vt_transaction_id=VT2001&cust_msisdn=0987654321");
+            var returnData = "?billcode=DH2001&error_code=00&payment_status=1&vt_transaction_id=VT2001&cust_msisdn=0987654321&merchant_code=" + MerchantCode + "&order_id=DH2001&trans_amount=150000";
+            SetQuery(returnData);
+            AssertUnsuccessful("TransactionFailed", await _viettelMoney.PaymentCallback(order, payment));
+
+            var checkSum = Helpers.HmacSha1(HashKey, AccessCode + "DH2001" + "0987654321" + "00" + MerchantCode + "DH2001" + "1" + "150000" + "VT2001");
+            SetQuery(returnData + "&check_sum=" + Uri.EscapeDataString(checkSum));
             var result = await _viettelMoney.PaymentCallback(order, payment);
             Assert.True(result.IsSuccessful);
             Assert.Equal("https://shop.test/success/DH2001", result.RedirectUrl);
