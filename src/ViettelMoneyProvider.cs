@@ -354,13 +354,13 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
                     { "version", version },
                     { "check_sum", Helpers.HmacSha1(HASH_KEY,ACCESS_CODE + cmd + MERCHANT_CODE + orderGroup?.OrderNumber + version) }
                 };
-                var httpClient = new HttpClient();
-                var requestHttp = new HttpRequestMessage(HttpMethod.Post, url)
+                using var httpClient = new HttpClient();
+                using var requestHttp = new HttpRequestMessage(HttpMethod.Post, url)
                 {
                     Content = new FormUrlEncodedContent(parameters)
                 };
                 _logger.LogInformation("QueryTransViettel with OrderNumber " + orderGroup.OrderNumber + " starting");
-                var response = await httpClient.SendAsync(requestHttp);
+                using var response = await httpClient.SendAsync(requestHttp);
                 string responseContent = await response.Content.ReadAsStringAsync();
                 _logger.LogInformation("QueryTransViettel with OrderNumber " + orderGroup.OrderNumber + " receive data: " + responseContent);
                 if (responseContent != null)
