@@ -338,7 +338,7 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
             var cmd = "TRANS_INQUIRY";
             var version = "2.0";
             var url = configuration.GetTransactionUrl;
-            if ((int)payment.StatusEnumObj < (int)PaymentStatusEnum.ProcessPaymentSuccess) // if the payment is not success
+            if (payment.StatusEnumObj < PaymentStatusEnum.ProcessPaymentSuccess) // if the payment is not success
             {
                 // The credentials are read as raw metadata from the provider record, not from the
                 // configuration object.
