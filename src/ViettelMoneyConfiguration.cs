@@ -26,7 +26,7 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
             var configuration = new ViettelMoneyConfiguration()
             {
                 PaymentMethodId = provider.Id,
-                OrderInfo = $"{{{{name}}}} {{{{orderNumber}}}} {{{{total}}}}"
+                OrderInfo = "{{name}} {{orderNumber}} {{total}}"
             };
 
             if (!string.IsNullOrEmpty(provider.GetMetadataValue(ViettelMoneyConstants.MERCHANT_CODEParameter)))
