@@ -299,7 +299,7 @@ namespace GALREVAN.PaymentProviderService.ViettelMoney
                 // The metadata list is created if missing before any values are set on it.
                 if (payment.MetadataContentObjs == null)
                 {
-                    payment.MetadataContentObjs = new List<GALREVAN.Framework.Entities.Metadata.MetadataValue>();
+                    payment.MetadataContentObjs = new List<MetadataValue>();
                 }
                 payment.SetMetadataValue("OrderNumber", id);
                 payment.SetMetadataValue("Billcode", id);
